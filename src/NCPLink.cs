@@ -43,7 +43,7 @@ namespace FieldLib.Comm
         {
             if (this.GetInBufLen() < 4)  //缓冲区中小于最小帧长度
                 return false;
-            else if (this.GetFrameLen() > 256) //长度出错
+            else if (this.GetFrameLen() > 256 || this.GetFrameLen() <= 16) //长度出错
                 return true;
             else
                 return false;

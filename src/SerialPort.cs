@@ -14,7 +14,7 @@ namespace FieldLib.Comm
 		public uint SubnetNCPAddress;
 		public string PortName;
 		public string IPAddress;
-		public Channel CommChannel;
+		public CommChannel CommChannel;
 		#endregion
 		public class ScheduleException:Exception
 		{
@@ -63,7 +63,7 @@ namespace FieldLib.Comm
 		}
 		EnumWorkMode WorkMode = EnumWorkMode.Passive;
 
-		public SerialPort(uint subnetaddress,string CommPort,Channel channel)
+		public SerialPort(uint subnetaddress,string CommPort,CommChannel channel)
 		{
 			this.SubnetNCPAddress = subnetaddress;
 			this.IPAddress = channel.IPAddress;
@@ -126,7 +126,8 @@ namespace FieldLib.Comm
 						break;
 
 					case ScheduleEvent.Timer:
-
+						if( this.WorkMode==EnumWorkMode.Passive && this.PeekOnceDevice==null )
+							break;
 						TimerCounter++;
 						if( TimerCounter>20)
 						{
