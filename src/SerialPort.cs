@@ -372,9 +372,9 @@ namespace FieldLib.Comm
 
 		public byte[] ReadRegister(ModBusPacket packet,uint uSrcAddr,uint uDestAddr)
 		{
+			aspectedPacket = packet;
 			this.SendModBusPacket(packet,uSrcAddr,uDestAddr);
 
-			aspectedPacket = packet;
 			Semaphore.WaitOne();
 			return receivedModbusPacket;
 		}
@@ -394,12 +394,14 @@ namespace FieldLib.Comm
 			{
 				Error(this,"Unexpected modbus packet!");
 			}
+			bool awaited = this.WorkMode==EnumWorkMode.Passive && this.PeekOnceDevice==null && !aspectedPacket.IsEmpty
+				&& aspectedPacket.SlaveAddress == modaddr && aspectedPacket.Function == frame.content[1];
 
 			if( !modbusdevices.TryGetValue(modaddr,out device))
 				throw new System.Exception("Found no device for ModAddress "+modaddr.ToString()+" in "+this+"!");
 
 			ModBusPacket req ;
-			byte[] resp;
+			byte[] resp = null;
 
 			try
 			{
@@ -422,6 +424,11 @@ namespace FieldLib.Comm
 			}
 
 			aspectedPacket.IsEmpty = true;
+			if( awaited )
+			{
+				this.receivedModbusPacket = resp;
+				Semaphore.Release();
+			}
 			if( (SystemConfig.GlobalSystemConfig.ScheduleManner == SystemConfig.EnumScheduleManner.BackThread && this.WorkMode==EnumWorkMode.Active)
 				||this.PeekOnceDevice !=null)
 			{
@@ -467,6 +474,11 @@ namespace FieldLib.Comm
 				{
 					device.OnModbusPacketResponse(aspectedPacket,receivedModbusPacket);
 					aspectedPacket.IsEmpty = true;
+					if( this.WorkMode==EnumWorkMode.Passive && this.PeekOnceDevice==null )
+					{
+						this.receivedModbusPacket = receivedModbusPacket;
+						Semaphore.Release();
+					}
 					if( (SystemConfig.GlobalSystemConfig.ScheduleManner==SystemConfig.EnumScheduleManner.BackThread && this.WorkMode==EnumWorkMode.Active))
 						ScheduleDevice(ScheduleEvent.Response);
 				}

@@ -131,6 +131,12 @@ namespace FieldLib.Tests
 			return Task.Run(delegate() { return port.ReadRegister(packet, 0x010101, port.SubnetNCPAddress + packet.SlaveAddress); });
 		}
 
+		static byte[] Result(Task<byte[]> read)
+		{
+			Assert.True(read.Wait(5000), "ReadRegister does not return");
+			return read.Result;
+		}
+
 		[Fact]
 		public void StartPollsRoundRobinPastAnUnservedDeviceUntilStop()
 		{
@@ -181,6 +187,18 @@ namespace FieldLib.Tests
 		}
 
 		[Fact]
+		public void ReadRegisterReturnsEachCallsOwnAnswer()
+		{
+			SerialPort port = Connect();
+			TestDevice device = Enroll(port, 2, 10, 20);
+			Assert.Equal(Answer(device.Requests[0]), Result(StartRead(port, device.Requests[0])));
+			Assert.Equal(Answer(device.Requests[1]), Result(StartRead(port, device.Requests[1])));
+			port.UpdateDevice(device);
+			Thread.Sleep(300);
+			Assert.Equal(Answer(device.Requests[1]), Result(StartRead(port, device.Requests[1])));
+		}
+
+		[Fact]
 		public void ReceiveReturnsTheFrameThatAnswersSend()
 		{
 			SerialPort port = Connect();
@@ -210,7 +228,7 @@ namespace FieldLib.Tests
 		}
 
 		[Fact]
-		public void IsPacketFinishedReassemblesTheAnswerForItsDevice()
+		public void IsPacketFinishedReassemblesTheAnswerForDeviceAndReadRegister()
 		{
 			SerialPort port = Connect();
 			TestDevice device = Enroll(port, 3, 5);
@@ -222,6 +240,7 @@ namespace FieldLib.Tests
 			Assert.True(port.IsPacketFinished(answer[3..], out packet));
 			Assert.Equal(answer, packet);
 			Assert.Equal(new byte[][] { answer }, device.Responses);
+			Assert.Equal(answer, Result(read));
 		}
 
 		[Fact]
