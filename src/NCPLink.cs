@@ -32,7 +32,7 @@ namespace FieldLib.Comm
         private ushort GetFrameLen()
         {
             ushort rp = this.usInBufReadIndex;
-            ushort len = (ushort)Utility.BytesToUShort(InBuf[(rp + 2) % 1024], InBuf[(rp + 3) % 1024]);
+            ushort len = Utility.BytesToUShort(InBuf[(rp + 2) % 1024], InBuf[(rp + 3) % 1024]);
             if (len > 0)
                 return ((ushort)(len + 2));
             else
@@ -125,7 +125,7 @@ namespace FieldLib.Comm
             ushort usFrameLen;
             ushort usLenToRead;
             //按照链路帧长度依次读数据
-            usFrameLen = (ushort)this.GetFrameLen();
+            usFrameLen = this.GetFrameLen();
             usLenToRead = usFrameLen;
             while (usLenToRead > 0)  //复制一帧
             {
@@ -233,7 +233,7 @@ namespace FieldLib.Comm
     */
         public Frame NetWatch()
         {
-            Frame f = Frame.FromBytes(NetRecBuf, 0, (int)usNetRecBufCount);
+            Frame f = Frame.FromBytes(NetRecBuf, 0, usNetRecBufCount);
             CommChannel.OnFrameReceived(f);
             return f;
         }

@@ -285,7 +285,7 @@ namespace FieldLib.Comm
 			{
 				if( this.devices.Values[CurrentDeviceIndex].Enable )
 				{
-					IDevice defDevice = (IDevice)devices.Values[CurrentDeviceIndex];
+					IDevice defDevice = devices.Values[CurrentDeviceIndex];
 					if(defDevice.Requests.Count > 0 )
 					{
 						this.CurrentDevice = defDevice;
@@ -325,7 +325,7 @@ namespace FieldLib.Comm
 			{
 				modbuspacket = new byte[modbusbuffercount];
 				for(int i=0 ; i< this.modbusbuffercount;i++)
-					modbuspacket[i] = (byte)modbusbuffer[i];
+					modbuspacket[i] = modbusbuffer[i];
 				
 				modbusbuffercount=0;
 				return true;
@@ -543,7 +543,7 @@ namespace FieldLib.Comm
 					if( i < bytes.Length-1 ) remains=true;
 					packet = new byte[buffercount];
 					for(int j=0 ; j< buffercount;j++) 
-						packet[j] = (byte)buffer[j];
+						packet[j] = buffer[j];
 				
 					buffercount=0;
 					mismatch = false;
