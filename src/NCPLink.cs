@@ -187,9 +187,7 @@ namespace FieldLib.Comm
                 this.VirPort.InBuf[this.VirPort.usInBufWriteIndex] = pbBuf[i];
                 this.VirPort.usInBufWriteIndex = (ushort)((this.VirPort.usInBufWriteIndex + 1) % 1024);
 
-                int InBufLen = this.VirPort.GetInBufLen();
-
-                if (InBufLen > 0 && this.VirPort.InBuf[this.VirPort.usInBufReadIndex] == 0x7E && !this.VirPort.IfLenError())
+                if (this.VirPort.GetInBufLen() > 0 && this.VirPort.InBuf[this.VirPort.usInBufReadIndex] == 0x7E && !this.VirPort.IfLenError())
                 {
                     if (this.VirPort.IsEntireFrame())//收全一帧
                     {

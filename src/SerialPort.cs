@@ -491,8 +491,6 @@ namespace FieldLib.Comm
 		#region Channel reading & sending control
 		public bool IsPacketFinished(byte[] bytes,out byte[] packet)
 		{
-			bool remains= false;
-			int orgcount = this.buffercount;
 			packet=null;
 			for( int i=0; i<bytes.Length ; i++ )
 			{
@@ -539,8 +537,6 @@ namespace FieldLib.Comm
 				}
 				else if( buffercount == modbuspacketlength )
 				{
-					// if received bytes more than one packet then remains should be true
-					if( i < bytes.Length-1 ) remains=true;
 					packet = new byte[buffercount];
 					for(int j=0 ; j< buffercount;j++) 
 						packet[j] = buffer[j];
